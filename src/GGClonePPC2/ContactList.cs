@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Text.RegularExpressions;
-using GGdotNet.GGLite;
+using static GGdotNet.GGLite;
 
 namespace GGClonePPC2
 {

@@ -9,7 +9,7 @@ namespace GGClonePPC2
     {
         public const string APP_NAME = "GGClone for PocketPC 2007";
         public static readonly string APP_VER = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-        public static readonly string APP_PATH = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + Path.DirectorySeparatorChar;
+        public static readonly string APP_PATH = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
         private static AppSettings config = AppSettings.LoadConfig();
 
         [DllImport("coredll.dll")]

@@ -1,0 +1,8 @@
+namespace GGdotNet {
+	/// <summary>
+	/// The line ending of the GG protocol texts
+	/// </summary>
+	public sealed class Environment {
+		public const string NewLine = "\r\n";
+	}
+}
