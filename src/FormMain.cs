@@ -181,7 +181,9 @@ namespace GGClonePPC2 {
             if (msg == "") {
                 return;
             }
+            int talks = tabControlMain.TabPages.Count;
             TalkTabPage tp = GetTalkPage(args.msgFrom);
+            Sound.Notify(Program.Config.SoundNotify, tabControlMain.TabPages.Count > talks);
             TalkMessage tk = new TalkMessage(args.msgFrom, tp.GetSenderNickname(), args.msgTime, msg);
             if (CheckForImageReady(tk)) {
                 tp.PrintMessage(tk);
@@ -907,8 +909,8 @@ namespace GGClonePPC2 {
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.AutoScroll = true;
             this.ClientSize = new System.Drawing.Size(240, 268);
-            this.Controls.Add(this.toolBarMain);
             this.Controls.Add(this.tabControlMain);
+            this.Controls.Add(this.toolBarMain);
             this.Menu = this.mainMenu;
             this.Name = "FormMain";
             this.Text = "FormMain";
