@@ -831,7 +831,8 @@ namespace GGdotNet {
 									break;
 								default:
 									bufLen = ggHeader.length;
-									networkStream.Read(buffer, 0, bufLen);
+									if(bufLen > 0)
+										networkStream.Read(buffer, 0, bufLen);
 									break;
 							}
 							RecvNewPacketEventArgs rnp = new GGLite.RecvNewPacketEventArgs(ggHeader.type, ggHeader.length);
@@ -876,7 +877,7 @@ namespace GGdotNet {
 				try {
 					while(packetWriterThread != null)
 						Thread.Sleep(100);
-					while(packetReaderThread != null)
+					while(packetReaderThread != null && packetReaderThread != Thread.CurrentThread)
 						Thread.Sleep(100);
 					while(pingThread != null)
 						Thread.Sleep(100);
@@ -1076,7 +1077,7 @@ namespace GGdotNet {
 
 							String format = "";
 							for(int x = 0; x < msgFormat.Length; x += 2) {
-								ggMsgRichtextFormat.position = (short) x;
+								ggMsgRichtextFormat.position = Convert.ToInt16(msgFormat[x]);
 								ggMsgRichtextFormat.font = 0x00;
 
 								format = msgFormat[x + 1].ToString();
