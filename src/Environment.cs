@@ -2,7 +2,7 @@ namespace GGdotNet {
 	/// <summary>
 	/// The line ending of the GG protocol texts
 	/// </summary>
-	public sealed class Environment {
+	internal sealed class Environment {
 		public const string NewLine = "\r\n";
 	}
 }
