@@ -18,25 +18,37 @@ namespace GGClonePPC2.Tests {
             return o.GetType().GetMethod(name, All).Invoke(o, args);
         }
 
-        /// Runs the action, closing each modal dialog that it opens; returns the dialogs' captions and texts.
-        public static List<string> Dialogs(Action action) {
+        /// Runs the action and waits for the modal dialogs that it opens: each is answered (closed when
+        /// there is no answer, kept open while the answer is None); returns their captions and texts.
+        public static List<string> Dialogs(Action action, Func<Form, DialogResult> answer = null) {
             List<string> seen = new List<string>();
-            Timer timer = new Timer();
-            timer.Interval = 300;
-            timer.Tick += delegate {
+            List<Form> known = new List<Form>();
+            Control owner = new Control();
+            owner.CreateControl();
+            MethodInvoker check = delegate {
                 foreach (Form f in Forms()) {
-                    if (f.Modal) {
+                    if (!f.Modal) {
+                        continue;
+                    }
+                    if (!known.Contains(f)) {
+                        known.Add(f);
                         FieldInfo text = f.GetType().GetField("msgbox_text", All);
                         seen.Add(f.Text + (text != null ? ": " + text.GetValue(f) : ""));
-                        f.Close();
+                    }
+                    DialogResult result = answer == null ? DialogResult.Cancel : answer(f);
+                    if (result != DialogResult.None) {
+                        f.DialogResult = result;
                     }
                 }
             };
-            timer.Start();
+            // a thread timer wakes the modal loops of Mono's WinForms, which a WinForms timer does not always
+            System.Threading.Timer timer = new System.Threading.Timer(delegate { owner.BeginInvoke(check); }, null, 300, 300);
             try {
                 action();
+                Wait(() => seen.Count > 0 && Forms().TrueForAll(f => !f.Modal));
             } finally {
-                timer.Stop();
+                timer.Dispose();
+                owner.Dispose();
             }
             return seen;
         }
