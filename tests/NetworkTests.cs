@@ -9,14 +9,14 @@ using Xunit;
 using static GGClonePPC2.Tests.Helpers;
 
 namespace GGClonePPC2.Tests {
-    /// The program as user 1001 against the stand-in network, with other users through GGLite.
-    public class NetworkTests : IDisposable {
+    /// The stand-in network with users 1001 and 2002, HTTP pointed at it; other users log in through GGLite.
+    public abstract class StandInTests : IDisposable {
         protected readonly GGServer.Server server = new GGServer.Server(0, 0);
         protected readonly StringWriter log = new StringWriter();
         private readonly List<GGLite> peers = new List<GGLite>();
-        private FormMain form;
+        protected FormMain form;
 
-        public NetworkTests() {
+        protected StandInTests() {
             server.Log = TextWriter.Synchronized(log);
             server.AddAccount(1001, "tajne", "jan@example.pl");
             server.AddAccount(2002, "haslo", "zenek@example.pl");
@@ -70,6 +70,10 @@ namespace GGClonePPC2.Tests {
             return 0;
         }
 
+    }
+
+    /// The program as user 1001 against the stand-in network.
+    public class NetworkTests : StandInTests {
         private FormMain Form() {
             form = new FormMain();
             form.Show();
