@@ -10,6 +10,15 @@ namespace GGClonePPC2.Tests {
     static class Helpers {
         const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
+        /// No settings file; user 1001 with password "tajne", no contacts.
+        public static void NewSettings() {
+            System.IO.File.Delete(Program.APP_PATH + "GGClonePPC2.xml");
+            Program.Config.Login = 1001;
+            Program.Config.Password = "tajne";
+            Program.Config.KeepStatus = false;
+            Program.Config.ContactList = new ContactList();
+        }
+
         public static T Field<T>(object o, string name) {
             return (T) o.GetType().GetField(name, All).GetValue(o);
         }

@@ -22,11 +22,7 @@ namespace GGClonePPC2.Tests {
             server.AddAccount(2002, "haslo", "zenek@example.pl");
             server.Start();
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", server.HttpPort);
-            File.Delete(Program.APP_PATH + "GGClonePPC2.xml");
-            Program.Config.Login = 1001;
-            Program.Config.Password = "tajne";
-            Program.Config.KeepStatus = false;
-            Program.Config.ContactList = new ContactList();
+            Helpers.NewSettings();
         }
 
         public void Dispose() {

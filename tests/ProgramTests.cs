@@ -9,11 +9,7 @@ using static GGClonePPC2.Tests.Helpers;
 namespace GGClonePPC2.Tests {
     public class ProgramTests : IDisposable {
         public ProgramTests() {
-            File.Delete(Program.APP_PATH + "GGClonePPC2.xml");
-            Program.Config.Login = 1001;
-            Program.Config.Password = "tajne";
-            Program.Config.KeepStatus = false;
-            Program.Config.ContactList = new ContactList();
+            Helpers.NewSettings();
         }
 
         public void Dispose() {
