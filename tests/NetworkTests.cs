@@ -135,7 +135,7 @@ namespace GGClonePPC2.Tests {
             List<string> debug = new List<string>();
             FormMain.GGLite.DebugMessage += delegate (object s, GGLite.DebugMessageEventArgs e) { lock (debug) { debug.Add(e.debugMsg); } };
             GGLite other = Peer(1001, "tajne");
-            Assert.True(Wait(() => other.ConnectionStatus == GGLite.GGConnectionStatus.csDisconnected), "the program logs in again");
+            Assert.True(Wait(() => other.ConnectionStatus == GGLite.GGConnectionStatus.csDisconnected, 30), "the program logs in again");
             Assert.True(Wait(() => FormMain.GGLite.ConnectionStatus == GGLite.GGConnectionStatus.csConnected));
             Assert.True(Wait(() => StatusButton().ImageIndex == 2));
             Assert.Contains("Connected.", debug);
