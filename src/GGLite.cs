@@ -827,7 +827,7 @@ namespace GGdotNet {
 									}
 									break;
 								case DEF_GG_DISCONNECTING:
-									this.ChangeConnectionState(GGdotNet.GGLite.GGConnectionStatus.csDisconnected);
+									connectionStatus = GGdotNet.GGLite.GGConnectionStatus.csDisconnected;
 									break;
 								default:
 									bufLen = ggHeader.length;
