@@ -19,6 +19,15 @@ namespace GGClonePPC2.Tests {
             Program.Config.ContactList = new ContactList();
         }
 
+        /// The contact dialog, shown, with a GG number and a nickname typed in.
+        public static FormContact ContactForm(string number, string nickname) {
+            FormContact contact = new FormContact();
+            contact.Show();
+            Field<TextBox>(contact, "textBoxNumber").Text = number;
+            Field<TextBox>(contact, "textBoxNickname").Text = nickname;
+            return contact;
+        }
+
         public static T Field<T>(object o, string name) {
             return (T) o.GetType().GetField(name, All).GetValue(o);
         }

@@ -169,10 +169,7 @@ namespace GGClonePPC2.Tests {
             GGLite zenek = Peer(2002, "haslo", seen);
             Connected();
             ListView list = Field<ListView>(form, "listViewContacts");
-            FormContact add = new FormContact();
-            add.Show();
-            Field<TextBox>(add, "textBoxNumber").Text = "2002";
-            Field<TextBox>(add, "textBoxNickname").Text = "Zenek";
+            FormContact add = ContactForm("2002", "Zenek");
             Field<Button>(add, "buttonOK").PerformClick();
             Assert.True(Wait(() => list.Items[0].ImageIndex == 0), "the notify reply shows Zenek available");
             zenek.UserStatus = GGLite.GGUserStatusEnum.usBusy;

@@ -64,17 +64,11 @@ namespace GGClonePPC2.Tests {
             FormMain form = new FormMain();
             form.Show();
             ListView list = Field<ListView>(form, "listViewContacts");
-            FormContact add = new FormContact();
-            add.Show();
-            Field<TextBox>(add, "textBoxNumber").Text = "2002";
-            Field<TextBox>(add, "textBoxNickname").Text = "Zenek";
+            FormContact add = ContactForm("2002", "Zenek");
             Field<Button>(add, "buttonOK").PerformClick();
             Assert.Equal("Zenek", list.Items[0].Text);
 
-            FormContact again = new FormContact();
-            again.Show();
-            Field<TextBox>(again, "textBoxNumber").Text = "2002";
-            Field<TextBox>(again, "textBoxNickname").Text = "Zenek";
+            FormContact again = ContactForm("2002", "Zenek");
             Assert.Contains("GGClone for PocketPC 2007: Ten kontakt jest już na liście.", Dialogs(() => Field<Button>(again, "buttonOK").PerformClick()));
             Field<TextBox>(again, "textBoxNickname").Text = "";
             Assert.Contains("GGClone for PocketPC 2007: Podaj pseudonim.", Dialogs(() => Field<Button>(again, "buttonOK").PerformClick()));
