@@ -120,21 +120,16 @@ namespace GGClonePPC2 {
         }
 
         private void ggLite_PerformRecvImage(object sender, GGLite.RecvImageEventArgs args) {
-            String key= args.size.ToString() +args.crc32;
+            String key= args.size.ToString() + "/" + args.crc32;
             if (!imageQueue.ContainsKey(key)) {
                 imageQueue.Add(key, args.path);
             }
-            TalkMessage tMsg = null;
-            foreach (TalkMessage tk in msgQueue) {
+            foreach (TalkMessage tk in msgQueue.ToArray()) {
                 if (CheckForImageReady(tk)) {
                     TalkTabPage tp = GetTalkPage(tk.MsgFrom);
                     tp.PrintMessage(tk);
-                    tMsg = tk;
-                    break;
+                    msgQueue.Remove(tk);
                 }
-            }
-            if (tMsg != null) {
-                msgQueue.Remove(tMsg);
             }
         }
 
@@ -196,7 +191,7 @@ namespace GGClonePPC2 {
             foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(tk.MsqBody, @"<img size=""(?<size>\d+)"" crc32=""(?<crc32>\d+)"" />")) {
                 uint size = uint.Parse(match.Groups["size"].Value);
                 uint crc32 = uint.Parse(match.Groups["crc32"].Value);
-                string key = size.ToString() + crc32.ToString();
+                string key = size.ToString() + "/" + crc32.ToString();
                 if (imageQueue.ContainsKey(key)) {
                     tk.MsqBody = tk.MsqBody.Replace(@"<img size=""" + match.Groups["size"].Value + @""" crc32=""" + match.Groups["crc32"].Value + @""" />", "<img src=\"file://" + Program.APP_PATH + (string) imageQueue[key] + "\" />");
                 } else {
@@ -306,6 +301,9 @@ namespace GGClonePPC2 {
             foreach (ListViewItem liUpdate in listViewContacts.Items) {
                 DataRow dr = (DataRow) liUpdate.Tag;
                 liUpdate.ImageIndex = UserStatusToImageIndex((GGLite.GGUserStatusEnum) dr["status"]);
+                if ((GGLite.GGNotifyUserStatusEnum) dr["notifyStatus"] == GGLite.GGNotifyUserStatusEnum.nusBlocked) {
+                    liUpdate.ImageIndex = 8;
+                }
                 alTemp.Add(liUpdate);
             }
             listViewContacts.Items.Clear();

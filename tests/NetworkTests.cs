@@ -254,12 +254,14 @@ namespace GGClonePPC2.Tests {
             File.WriteAllBytes(path, picture);
             File.Delete(Program.APP_PATH + "obrazek.png");
             zenek.GGSendMessage(1001, "Zobacz", (short) 6, "<img size=\"4000\" crc32=\"1234\">");
+            zenek.GGSendMessage(1001, "Jeszcze raz", (short) 11, "<img size=\"4000\" crc32=\"1234\">");
             using (FileStream image = File.OpenRead(path)) {
                 zenek.GGSendImage(1001, image, 1234);
             }
             TabControl tabs = Field<TabControl>(form, "tabControlMain");
             Assert.True(Wait(() => tabs.TabPages.Count == 3 && tabs.TabPages[1].Controls[0].Text.Contains("obrazek.png")));
             Assert.Contains("Zobacz[" + Program.APP_PATH + "obrazek.png]", tabs.TabPages[1].Controls[0].Text);
+            Assert.True(Wait(() => tabs.TabPages[1].Controls[0].Text.Contains("Jeszcze raz[" + Program.APP_PATH + "obrazek.png]")), "both messages waiting for the picture");
             Assert.Equal(picture, File.ReadAllBytes(Program.APP_PATH + "obrazek.png"));
         }
 

@@ -117,7 +117,8 @@ namespace GGClonePPC2
             {
                 String line = lines[i];
                 string[] values = line.Split(';');
-                if (values.Length > 12)
+                int ggnumber;
+                if (values.Length > 12 && int.TryParse(values[6], out ggnumber))
                 {
                     bool friendly = values[12] == "0" ? true : false;
                     GGNotifyUserStatusEnum gStatus = GGNotifyUserStatusEnum.nusBuddy;
@@ -126,7 +127,7 @@ namespace GGClonePPC2
                         gStatus = GGNotifyUserStatusEnum.nusFriend;
                     }
                     string phone = values.Length > 13 ? values[13] : "";
-                    AddContact(int.Parse(values[6]), values[3],gStatus, values[1], values[0], values[7], phone, values[4]);
+                    AddContact(ggnumber, values[3],gStatus, values[1], values[0], values[7], phone, values[4]);
                 }
             }
             preventRaiseAddEvent = false;
