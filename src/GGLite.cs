@@ -408,11 +408,10 @@ namespace GGdotNet {
 
 		#region GGBasic functions
 		private static System.DateTime UTCToDateTime(int time) {
-			System.Globalization.DaylightTime localDLTSetup = localZone.GetDaylightChanges(System.DateTime.Now.Year);
 			System.DateTime t = new DateTime(
 				1970, 1, 1, 0, 0, 0, DateTimeKind.Utc
-				).AddSeconds(time) + localDLTSetup.Delta;
-			return t;
+				).AddSeconds(time);
+			return t.ToLocalTime();
 		}
 
 		private static int DateTimeToSec(System.DateTime time) {
@@ -445,6 +444,16 @@ namespace GGdotNet {
 				hash = hash << Convert.ToInt32(hash & 0x1f) | hash >> (32 - Convert.ToInt32(hash & 0x1f));
 			}
 			return (int)hash;
+		}
+
+		private void ReadFull(byte[] data, int offset, int count) {
+			while(count > 0) {
+				int read = networkStream.Read(data, offset, count);
+				if(read == 0)
+					throw new IOException("GGLite: Connection closed");
+				offset += read;
+				count -= read;
+			}
 		}
 
 		private void PacketWriterThread() {
@@ -493,6 +502,7 @@ namespace GGdotNet {
 				byte[] buffer = new byte[2048 + 6];
 				int bufLen = buffer.Length;
 				StringBuilder sb = new StringBuilder();
+				StringBuilder userList = new StringBuilder();
 				DateTime dt = DateTime.MinValue;
 				String msgBody = "";
 				byte[] rgb = new byte[3];
@@ -502,7 +512,7 @@ namespace GGdotNet {
 				while(this.IsConnected()) {
 					lock(networkStream) {
 						if(networkStream.DataAvailable) {
-							networkStream.Read(header, 0, 8);
+							ReadFull(header, 0, 8);
 
 							ggHeader.type = BitConverter.ToInt32(header, 0);
 							ggHeader.length = BitConverter.ToInt32(header, 4);
@@ -516,15 +526,17 @@ namespace GGdotNet {
 									ggRecvMsg.seq = 0;
 									ggRecvMsg.msgclass = 0;
 
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									ggRecvMsg.sender = BitConverter.ToInt32(_lint, 0);
-									networkStream.Read(_lint, 0, 4);
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									ggRecvMsg.time = BitConverter.ToInt32(_lint, 0);
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 
 									bufLen = ggHeader.length - 16;
-									networkStream.Read(buffer, 0, bufLen);
+									if(bufLen > buffer.Length)
+										buffer = new byte[bufLen];
+									ReadFull(buffer, 0, bufLen);
 
 									i = 0;
 									while(i < bufLen) {
@@ -585,7 +597,7 @@ namespace GGdotNet {
 														rgb[0] = buffer[position++];
 														rgb[1] = buffer[position++];
 														rgb[2] = buffer[position++];
-														sb.Append("<font color=\"#" + Convert.ToString(rgb[0], 16) + Convert.ToString(rgb[1], 16) + Convert.ToString(rgb[2], 16) + "\">");
+														sb.Append("<font color=\"#" + rgb[0].ToString("x2") + rgb[1].ToString("x2") + rgb[2].ToString("x2") + "\">");
 														endTag = "</font>" + endTag;
 													}
 													if((ggMsgRichtextFormat.font & 0x80) == 0x80) {
@@ -627,7 +639,7 @@ namespace GGdotNet {
 														FileName = Path.GetFileName(new String(chars2));
 														position = i+1;
 													}
-													string imageName = ggMsgRichtextDumyImage.size.ToString() + ggMsgRichtextDumyImage.crc32.ToString();
+													string imageName = ggMsgRichtextDumyImage.size.ToString() + "_" + ggMsgRichtextDumyImage.crc32.ToString();
 													if(FileName.Length == 0)
 														FileName = imageName;
 
@@ -666,16 +678,16 @@ namespace GGdotNet {
 									OnRecvNewMsg(rnm);
 									break;
 								case DEF_GG_STATUS:
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									ggStatus.uin = BitConverter.ToInt32(_lint, 0);
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									ggStatus.status = BitConverter.ToInt32(_lint, 0);
 
 									bufLen = ggHeader.length - 8;
 									msgBody = "";
 									dt = DateTime.MinValue;
 									if(bufLen > 0) {
-										networkStream.Read(buffer, 0, bufLen);
+										ReadFull(buffer, 0, bufLen);
 										i = 0;
 										while(i < bufLen) {
 											if(buffer[i] == 0)
@@ -706,19 +718,19 @@ namespace GGdotNet {
 								case DEF_GG_NEW_STATUS6:
 								case DEF_GG_NOTIFY_REPLY:
 									ggNewStatus6.unknown1 = 0;
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									ggNewStatus6.uin = BitConverter.ToInt32(_lint, 0);
-									networkStream.Read(_char, 0, 1);
+									ReadFull(_char, 0, 1);
 									ggNewStatus6.status = _char[0];
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									ggNewStatus6.remote_ip = BitConverter.ToInt32(_lint, 0);
-									networkStream.Read(_sint, 0, 2);
+									ReadFull(_sint, 0, 2);
 									ggNewStatus6.remote_port = BitConverter.ToInt16(_sint, 0);
-									networkStream.Read(_char, 0, 1);
+									ReadFull(_char, 0, 1);
 									ggNewStatus6.version = _char[0];
-									networkStream.Read(_char, 0, 1);
+									ReadFull(_char, 0, 1);
 									ggNewStatus6.image_size = _char[0];
-									networkStream.Read(_char, 0, 1);
+									ReadFull(_char, 0, 1);
 
 									ggNewStatus6.uin &= 0x00ffffff;
 
@@ -726,7 +738,7 @@ namespace GGdotNet {
 									msgBody = "";
 									dt = DateTime.MinValue;
 									if(bufLen > 0) {
-										networkStream.Read(buffer, 0, bufLen);
+										ReadFull(buffer, 0, bufLen);
 
 										if((ggHeader.type & DEF_GG_NOTIFY_REPLY) == DEF_GG_NOTIFY_REPLY) {
 											i = 1;
@@ -773,16 +785,16 @@ namespace GGdotNet {
 									OnRecvUserNotify(rn6);
 									break;
 								case DEF_GG_PUBDIR50_REPLY:
-									networkStream.Read(_char, 0, 1);
+									ReadFull(_char, 0, 1);
 									_char[0].ToString();
-									networkStream.Read(_lint, 0, 4);
+									ReadFull(_lint, 0, 4);
 									BitConverter.ToInt32(_lint, 0);
 
 									bufLen = ggHeader.length - 5;
 									if(bufLen > 0) {
 										if(bufLen > buffer.Length)
 											buffer = new byte[bufLen];
-										networkStream.Read(buffer, 0, bufLen);
+										ReadFull(buffer, 0, bufLen);
 
 										i = 0;
 										while(i < bufLen) {
@@ -800,27 +812,27 @@ namespace GGdotNet {
 									}
 									break;
 								case DEF_GG_USERLIST_REPLY:
-									networkStream.Read(_char, 0, 1);
+									ReadFull(_char, 0, 1);
 									ggUserlistReply.type = _char[0];
 
 									bufLen = ggHeader.length - 1;
 									if(bufLen > 0) {
 										if(bufLen > buffer.Length)
 											buffer = new byte[bufLen];
-										networkStream.Read(buffer, 0, bufLen);
+										ReadFull(buffer, 0, bufLen);
             								
 										Char[] chars = new Char[WinEncoding.GetCharCount(buffer, 0, bufLen)];
 										WinEncoding.GetChars(buffer, 0, bufLen, chars, 0);
 										String userListReply = new String(chars);
 
 										if(ggUserlistReply.type == 4) {
-											sb = new StringBuilder();
-											sb.Append(userListReply);
+											userList.Append(userListReply);
 										}
 										else if(ggUserlistReply.type == 6) {
-											sb.Append(userListReply);
+											userList.Append(userListReply);
 										
-											RecvUserListReplyEventArgs rulr = new RecvUserListReplyEventArgs(sb.ToString().Trim());
+											RecvUserListReplyEventArgs rulr = new RecvUserListReplyEventArgs(userList.ToString().Trim());
+											userList = new StringBuilder();
 
 											OnRecvUserListReply(rulr);
 										}
@@ -832,7 +844,7 @@ namespace GGdotNet {
 								default:
 									bufLen = ggHeader.length;
 									if(bufLen > 0)
-										networkStream.Read(buffer, 0, bufLen);
+										ReadFull(buffer, 0, bufLen);
 									break;
 							}
 							RecvNewPacketEventArgs rnp = new GGLite.RecvNewPacketEventArgs(ggHeader.type, ggHeader.length);
@@ -870,16 +882,19 @@ namespace GGdotNet {
 			try {
 				connectionStatus = GGdotNet.GGLite.GGConnectionStatus.csDisconnected;
 
-				packetWriterThread.Priority = ThreadPriority.Normal;
-				packetReaderThread.Priority = ThreadPriority.Normal;
-				pingThread.Priority = ThreadPriority.Normal;
+				if(packetWriterThread != null)
+					packetWriterThread.Priority = ThreadPriority.Normal;
+				if(packetReaderThread != null)
+					packetReaderThread.Priority = ThreadPriority.Normal;
+				if(pingThread != null)
+					pingThread.Priority = ThreadPriority.Normal;
 
 				try {
 					while(packetWriterThread != null)
 						Thread.Sleep(100);
 					while(packetReaderThread != null && packetReaderThread != Thread.CurrentThread)
 						Thread.Sleep(100);
-					while(pingThread != null)
+					while(pingThread != null && pingThread != Thread.CurrentThread)
 						Thread.Sleep(100);
 				}
 				catch(Exception ex) {
@@ -1094,7 +1109,7 @@ namespace GGdotNet {
 									ggMsgRichtextFormat.font |= 0x00;
 
 								byte[] rgb = new byte[3];
-								if(format.IndexOf("<c>", 0) != -1 && x == 0) {
+								if(format.IndexOf("<c>", 0) != -1) {
 									ggMsgRichtextFormat.font |= 0x08;
 									Match ex;
 									Group gr;
@@ -1116,7 +1131,7 @@ namespace GGdotNet {
 								if(format.IndexOf("<img") != -1) {
 									ggMsgRichtextFormat.font |= 0x80;
 									Match ex;
-									ex = Regex.Match(format, "<img size=\"(?<size>[0-9]+)\" crc32=\"(?<crc32>[0-9]+)\">");
+									ex = Regex.Match(format, "<img size=\"(?<size>[0-9]+)\" crc32=\"(?<crc32>[0-9]+)\"");
 									if(ex.Success) {
 										Group crc32 = ex.Groups["crc32"];
 										Group size = ex.Groups["size"];
@@ -1477,11 +1492,7 @@ namespace GGdotNet {
 			try {
 				tcpClient = new TcpClient();
 
-				System.Net.IPAddress ipAddress;
-				ipAddress = System.Net.IPAddress.Parse(server);
-				System.Net.IPEndPoint ipEndPoint = new System.Net.IPEndPoint(ipAddress, port);
-
-				tcpClient.Connect(ipEndPoint);
+				tcpClient.Connect(server, port);
 				this.OnDebugMessage(new GGdotNet.GGLite.DebugMessageEventArgs("Connecting..."));
 				networkStream = tcpClient.GetStream();
                 
@@ -1491,13 +1502,13 @@ namespace GGdotNet {
 					GGLogin ggLogin;
 					byte[] header = new byte[8];
 
-					networkStream.Read(header, 0, 8);
+					ReadFull(header, 0, 8);
 
 					ggHeader.type = BitConverter.ToInt32(header, 0);
 					ggHeader.length = BitConverter.ToInt32(header, 4);
 
 					if((ggHeader.type == DEF_GG_WELCOME) && (ggHeader.length == sizeof(int))) {
-						networkStream.Read(header, 0, sizeof(int));
+						ReadFull(header, 0, sizeof(int));
 						ggWelcome.seed = BitConverter.ToInt32(header, 0);
                     
 						ggHeader.type = DEF_GG_LOGIN;
@@ -1543,7 +1554,7 @@ namespace GGdotNet {
 						if(userStatusReturnTime != DateTime.MinValue)
 							networkStream.Write(BitConverter.GetBytes(DateTimeToSec(userStatusReturnTime)), 0, sizeof(int));
                         
-						networkStream.Read(header, 0, 8);
+						ReadFull(header, 0, 8);
 
 						ggHeader.type = BitConverter.ToInt32(header, 0);
 						ggHeader.length = BitConverter.ToInt32(header, 4);
@@ -1551,7 +1562,7 @@ namespace GGdotNet {
 						byte[] buf;
 						if(ggHeader.length > 0) {
 							buf = new byte[ggHeader.length];
-							networkStream.Read(buf, 0, ggHeader.length);
+							ReadFull(buf, 0, ggHeader.length);
 						}
 
 						if(ggHeader.type != DEF_GG_LOGIN_FAILED) {
@@ -1588,7 +1599,6 @@ namespace GGdotNet {
 				}
 			}
 			catch(Exception ex) {
-				connectionStatus = GGConnectionStatus.csDisconnected;
 				this.ChangeConnectionState(GGdotNet.GGLite.GGConnectionStatus.csDisconnected);
 				this.ReportException(ex);
 				this.OnDebugMessage(new GGdotNet.GGLite.DebugMessageEventArgs("Connection failed."));

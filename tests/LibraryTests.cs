@@ -14,6 +14,7 @@ namespace GGClonePPC2.Tests {
             GGLite gg = new GGLite("GGClonePPC2");
             List<string> debug = new List<string>();
             gg.DebugMessage += delegate (object s, GGLite.DebugMessageEventArgs e) { lock (debug) { debug.Add(e.debugMsg); } };
+            gg.ExceptionOccured += delegate (object s, GGLite.ExceptionOccuredEventArgs e) { lock (debug) { debug.Add(e.ex.Message); } };
             gg.Login = 1001;
             gg.Password = "zle";
             gg.UserStatus = GGLite.GGUserStatusEnum.usAvailable;
@@ -23,6 +24,7 @@ namespace GGClonePPC2.Tests {
             Assert.True(Wait(() => { lock (debug) { return debug.Contains("Connection failed."); } }));
             Assert.Equal(GGLite.GGConnectionStatus.csDisconnected, gg.ConnectionStatus);
             Assert.Contains("Login of 1001 failed", log.ToString());
+            Assert.Equal(new[] { "GGConnect: (DEF_GG_LOGIN_OK) Maybe you are tring to connect with usNotAvaillable", "Connection failed." }, debug.GetRange(1, debug.Count - 1));
         }
 
         [Fact]
@@ -30,10 +32,21 @@ namespace GGClonePPC2.Tests {
             List<GGLite.RecvNewMsgEventArgs> got = new List<GGLite.RecvNewMsgEventArgs>();
             GGLite zenek = Peer(2002, "haslo", null, got);
             GGLite demo = Peer(1001, "tajne", null, null, "DEMO");
-            demo.GGSendMessage(2002, "Witaj swiecie", (short) 0, "<b>", (short) 6, "<i>");
-            Assert.True(Wait(() => { lock (zenek) { return got.Count == 1; } }));
+            string zone = System.Environment.GetEnvironmentVariable("TZ");
+            System.Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try {
+                demo.GGSendMessage(2002, "Witaj swiecie", (short) 0, "<b>", (short) 6, "<i><c><#0a0b0c>");
+                demo.GGSendMessage(2002, new string('x', 2100));
+                Assert.True(Wait(() => { lock (zenek) { return got.Count == 2; } }));
+                Assert.True(Math.Abs((got[0].msgTime - DateTime.Now).TotalMinutes) < 1, "the time is local");
+            } finally {
+                System.Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Equal("Witaj swiecie Obsługa protokołu Gadu-Gadu realizowana przez komponent GGdotNet GGLite", got[0].msgBody);
-            Assert.Equal(new object[] { (short) 0, "<b>", (short) 6, "</b><i>" }, new[] { got[0].msgFormat[2], got[0].msgFormat[3], got[0].msgFormat[4], got[0].msgFormat[5] });
+            Assert.Equal(new object[] { (short) 0, "<b>", (short) 6, "</b><i><font color=\"#0a0b0c\">" }, new[] { got[0].msgFormat[2], got[0].msgFormat[3], got[0].msgFormat[4], got[0].msgFormat[5] });
+            Assert.StartsWith(new string('x', 2100) + " Obsługa", got[1].msgBody);
         }
 
         [Fact]
@@ -90,23 +103,23 @@ namespace GGClonePPC2.Tests {
             gg.GGCreateNewAccount("nowe1", "nowy@example.pl", tokenId, "zly");
             Assert.True(count(2));
             Assert.Equal(-1, answers[1]);
-            gg.GGCreateNewAccount("nowe1", "nowy@example.pl", tokenId, code);
+            gg.GGCreateNewAccount("nowe&1", "nowy@example.pl", tokenId, code);
             Assert.True(count(3));
             Assert.Equal(1000, answers[2]);
 
             gg.Login = 1000;
-            gg.Password = "nowe1";
-            gg.GGChangeAccountData("nowe2", "inny@example.pl", tokenId, code);
+            gg.Password = "nowe&1";
+            gg.GGChangeAccountData("nowe=2+%", "inny+gg@example.pl", tokenId, code);
             Assert.True(count(4));
             Assert.Equal(true, answers[3]);
             gg.GGRemindPassword(1000, "nowy@example.pl", tokenId, code);
             Assert.True(count(5));
             Assert.Equal(false, answers[4]);
-            gg.GGRemindPassword(1000, "inny@example.pl", tokenId, code);
+            gg.GGRemindPassword(1000, "inny+gg@example.pl", tokenId, code);
             Assert.True(count(6));
             Assert.Equal(true, answers[5]);
-            Assert.Contains("Password of 1000 sent to inny@example.pl", log.ToString());
-            Peer(1000, "nowe2");
+            Assert.Contains("Password of 1000 sent to inny+gg@example.pl", log.ToString());
+            Peer(1000, "nowe=2+%");
         }
     }
 }

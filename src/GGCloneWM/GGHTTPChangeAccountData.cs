@@ -44,9 +44,9 @@ namespace GGdotNet
 				#region Individual GG post requests
 				string[] createAccount = new string[]{this.email, this.password}; 
 				string data = "fmnumber=" +  gglite.Login
-					+ "&fmpwd=" + gglite.Password
-					+ "&pwd=" + this.password
-					+ "&email=" + this.email
+					+ "&fmpwd=" + UrlEncode(gglite.Password)
+					+ "&pwd=" + UrlEncode(this.password)
+					+ "&email=" + UrlEncode(this.email)
 					+ "&code=" + HttpHashCode(createAccount) 
 					+ "&tokenid=" + this.tokenId
 					+ "&tokenval=" + this.tokenVal;

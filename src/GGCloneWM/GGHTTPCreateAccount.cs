@@ -44,8 +44,8 @@ namespace GGdotNet
 			{
 				#region Individual GG post requests
 				string[] createAccount = new string[]{this.email, this.password}; 
-				string data = "pwd=" + this.password
-					+ "&email=" + this.email
+				string data = "pwd=" + UrlEncode(this.password)
+					+ "&email=" + UrlEncode(this.email)
 					+ "&code=" + HttpHashCode(createAccount) 
 					+ "&tokenid=" + this.tokenId
 					+ "&tokenval=" + this.tokenVal;

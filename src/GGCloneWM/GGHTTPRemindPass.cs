@@ -44,7 +44,7 @@ namespace GGdotNet
 				#region Individual GG post requests
 				string[] createAccount = new string[]{this.uid.ToString(), this.email}; 
 				string data = "userid=" +  uid
-					+ "&email=" + this.email
+					+ "&email=" + UrlEncode(this.email)
 					+ "&code=" + HttpHashCode(createAccount) 
 					+ "&tokenid=" + this.tokenId
 					+ "&tokenval=" + this.tokenVal;

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Web;
 
 namespace GGdotNet {
 	/// <summary>
@@ -31,6 +32,13 @@ namespace GGdotNet {
 				}
 			}
 			return (uint) (b < 0 ? -b : b);
+		}
+
+		/// <summary>
+		/// The value as a field of a form
+		/// </summary>
+		protected static string UrlEncode(string value) {
+			return HttpUtility.UrlEncode(value, WinEncoding);
 		}
 		#endregion
 	}

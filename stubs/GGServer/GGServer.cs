@@ -15,6 +15,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Web;
 
 namespace GGServer {
 	public class Account {
@@ -247,7 +248,7 @@ namespace GGServer {
 			foreach(string pair in data.Split('&')) {
 				int i = pair.IndexOf('=');
 				if(i > 0)
-					form[pair.Substring(0, i)] = pair.Substring(i + 1);
+					form[pair.Substring(0, i)] = HttpUtility.UrlDecode(pair.Substring(i + 1), Win);
 			}
 			return form;
 		}
@@ -373,8 +374,10 @@ namespace GGServer {
 					}
 					else {
 						string list = account.UserList.ToString();
-						me.Send(GG_USERLIST_REPLY, Join(new byte[] { 0x04 }, Win.GetBytes(list.Substring(0, list.Length / 2))));
-						me.Send(GG_USERLIST_REPLY, Join(new byte[] { 0x06 }, Win.GetBytes(list.Substring(list.Length / 2))));
+						int at = 0;
+						for(; list.Length - at > 2000; at += 2000)
+							me.Send(GG_USERLIST_REPLY, Join(new byte[] { 0x04 }, Win.GetBytes(list.Substring(at, 2000))));
+						me.Send(GG_USERLIST_REPLY, Join(new byte[] { 0x06 }, Win.GetBytes(list.Substring(at))));
 					}
 					break;
 				case GG_PUBDIR50_REQUEST:
