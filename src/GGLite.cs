@@ -232,7 +232,6 @@ namespace GGdotNet {
 		static GGLite() {
 			WinEncoding = System.Text.Encoding.GetEncoding(1250);
 			UnicodeEncoding = System.Text.Encoding.Unicode;
-			localZone = TimeZone.CurrentTimeZone;
 			msgCounter = 0;
 		}
 
@@ -1730,7 +1729,6 @@ namespace GGdotNet {
 		#region GGLite static defs
 		internal static Encoding WinEncoding;
 		internal static Encoding UnicodeEncoding;
-		internal static TimeZone localZone;
 		#endregion
 
 		#region GGLite params
