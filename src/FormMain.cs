@@ -188,12 +188,12 @@ namespace GGClonePPC2 {
         }
 
         private bool CheckForImageReady(TalkMessage tk) {
-            foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(tk.MsqBody, @"<img size=""(?<size>\d+)"" crc32=""(?<crc32>\d+)"" />")) {
+            foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(tk.MsgBody, @"<img size=""(?<size>\d+)"" crc32=""(?<crc32>\d+)"" />")) {
                 uint size = uint.Parse(match.Groups["size"].Value);
                 uint crc32 = uint.Parse(match.Groups["crc32"].Value);
                 string key = size.ToString() + "/" + crc32.ToString();
                 if (imageQueue.ContainsKey(key)) {
-                    tk.MsqBody = tk.MsqBody.Replace(@"<img size=""" + match.Groups["size"].Value + @""" crc32=""" + match.Groups["crc32"].Value + @""" />", "<img src=\"file://" + Program.APP_PATH + (string) imageQueue[key] + "\" />");
+                    tk.MsgBody = tk.MsgBody.Replace(@"<img size=""" + match.Groups["size"].Value + @""" crc32=""" + match.Groups["crc32"].Value + @""" />", "<img src=\"file://" + Program.APP_PATH + (string) imageQueue[key] + "\" />");
                 } else {
                     return false;
                 }

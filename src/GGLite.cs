@@ -490,7 +490,7 @@ namespace GGdotNet {
                 		
 				GGRecvMsg ggRecvMsg;
 				GGMsgRichtextFormat ggMsgRichtextFormat;
-				GGMsgRichtextImage ggMsgRichtextImage, ggMsgRichtextDumyImage;
+				GGMsgRichtextImage ggMsgRichtextImage, ggMsgRichtextDummyImage;
 				GGStatus ggStatus;
 				GGNewStatus6 ggNewStatus6;
 				GGUserlistReply ggUserlistReply;
@@ -619,9 +619,9 @@ namespace GGdotNet {
 											case 0x05:
 												GC.Collect();
 
-												ggMsgRichtextDumyImage.size = BitConverter.ToUInt32(buffer, position);
+												ggMsgRichtextDummyImage.size = BitConverter.ToUInt32(buffer, position);
 												position += 4;
-												ggMsgRichtextDumyImage.crc32 = BitConverter.ToUInt32(buffer, position);
+												ggMsgRichtextDummyImage.crc32 = BitConverter.ToUInt32(buffer, position);
 												position += 4;
 
 												if(position < bufLen && flag != 0x04) {
@@ -638,7 +638,7 @@ namespace GGdotNet {
 														FileName = Path.GetFileName(new String(chars2));
 														position = i+1;
 													}
-													string imageName = ggMsgRichtextDumyImage.size.ToString() + "_" + ggMsgRichtextDumyImage.crc32.ToString();
+													string imageName = ggMsgRichtextDummyImage.size.ToString() + "_" + ggMsgRichtextDummyImage.crc32.ToString();
 													if(FileName.Length == 0)
 														FileName = imageName;
 
@@ -646,7 +646,7 @@ namespace GGdotNet {
 													if(filesParts.ContainsKey(imageName)) 
 														cache = (GGFileCache)filesParts[imageName];
 													else {
-														cache = new GGFileCache(FileName, ggMsgRichtextDumyImage.size, ggMsgRichtextDumyImage.crc32);
+														cache = new GGFileCache(FileName, ggMsgRichtextDummyImage.size, ggMsgRichtextDummyImage.crc32);
 														filesParts.Add(imageName, cache);
 													}
 
@@ -1110,11 +1110,11 @@ namespace GGdotNet {
 								byte[] rgb = new byte[3];
 								if(format.IndexOf("<c>", 0) != -1) {
 									ggMsgRichtextFormat.font |= 0x08;
-									Match ex;
+									Match match;
 									Group gr;
-									ex = Regex.Match(format, "<#(?<hex>[0-9a-zA-z]{6})>");
-									if(ex.Success) {
-										gr = ex.Groups["hex"];
+									match = Regex.Match(format, "<#(?<hex>[0-9a-zA-z]{6})>");
+									if(match.Success) {
+										gr = match.Groups["hex"];
 										rgb[0] = byte.Parse(gr.Value.Substring(0,2), System.Globalization.NumberStyles.HexNumber);
 										rgb[1] = byte.Parse(gr.Value.Substring(2,2), System.Globalization.NumberStyles.HexNumber);
 										rgb[2] = byte.Parse(gr.Value.Substring(4,2), System.Globalization.NumberStyles.HexNumber);
@@ -1129,11 +1129,11 @@ namespace GGdotNet {
 								ggMsgTempImage.crc32 = 0;
 								if(format.IndexOf("<img") != -1) {
 									ggMsgRichtextFormat.font |= 0x80;
-									Match ex;
-									ex = Regex.Match(format, "<img size=\"(?<size>[0-9]+)\" crc32=\"(?<crc32>[0-9]+)\"");
-									if(ex.Success) {
-										Group crc32 = ex.Groups["crc32"];
-										Group size = ex.Groups["size"];
+									Match match;
+									match = Regex.Match(format, "<img size=\"(?<size>[0-9]+)\" crc32=\"(?<crc32>[0-9]+)\"");
+									if(match.Success) {
+										Group crc32 = match.Groups["crc32"];
+										Group size = match.Groups["size"];
 										ggMsgTempImage.crc32 = uint.Parse(crc32.Value);
 										ggMsgTempImage.size = uint.Parse(size.Value);
 									}

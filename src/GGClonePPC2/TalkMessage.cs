@@ -29,7 +29,7 @@ namespace GGClonePPC2 {
             get { return time; }
         }
 
-        public string MsqBody {
+        public string MsgBody {
             get { return msgBody; }
             set { msgBody = value; }
         }

@@ -50,7 +50,7 @@ namespace GGClonePPC2 {
         }
 
         public void PrintMessage(TalkMessage message) {
-            string body = Regex.Replace(message.MsqBody, "<img src=\"file://(?<path>[^\"]*)\" />", "[${path}]");
+            string body = Regex.Replace(message.MsgBody, "<img src=\"file://(?<path>[^\"]*)\" />", "[${path}]");
             body = WebUtility.HtmlDecode(Regex.Replace(body, "<[^>]*>", ""));
             textBoxTalk.AppendText(message.Nickname + " (" + message.Time.ToShortTimeString() + "):\r\n" + body + "\r\n");
         }

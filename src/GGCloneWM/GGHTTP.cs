@@ -65,17 +65,17 @@ namespace GGdotNet
 				tokenRequest.Accept = "image/*";
 
 				myHttpWebResponse = (HttpWebResponse)tokenRequest.GetResponse();
-				GGLite.RecvTokenEventArgs token2 = null;
+				GGLite.RecvTokenEventArgs recvToken = null;
 				try
 				{
 					using(Stream stream = myHttpWebResponse.GetResponseStream())
-						token2 = new GGLite.RecvTokenEventArgs(tokenid, new Bitmap(stream));
+						recvToken = new GGLite.RecvTokenEventArgs(tokenid, new Bitmap(stream));
 				}
 				finally
 				{
 					myHttpWebResponse.Close();
 				}
-				gglite.OnRecvToken(token2);
+				gglite.OnRecvToken(recvToken);
 				#endregion
 			}
 			catch(Exception e)

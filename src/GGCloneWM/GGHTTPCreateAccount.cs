@@ -43,10 +43,10 @@ namespace GGdotNet
 			try
 			{
 				#region Individual GG post requests
-				string[] createAccount = new string[]{this.email, this.password}; 
+				string[] codeValues = new string[]{this.email, this.password}; 
 				string data = "pwd=" + UrlEncode(this.password)
 					+ "&email=" + UrlEncode(this.email)
-					+ "&code=" + HttpHashCode(createAccount) 
+					+ "&code=" + HttpHashCode(codeValues) 
 					+ "&tokenid=" + this.tokenId
 					+ "&tokenval=" + this.tokenVal;
 

@@ -42,10 +42,10 @@ namespace GGdotNet
 			try
 			{
 				#region Individual GG post requests
-				string[] createAccount = new string[]{this.uid.ToString(), this.email}; 
+				string[] codeValues = new string[]{this.uid.ToString(), this.email}; 
 				string data = "userid=" +  uid
 					+ "&email=" + UrlEncode(this.email)
-					+ "&code=" + HttpHashCode(createAccount) 
+					+ "&code=" + HttpHashCode(codeValues) 
 					+ "&tokenid=" + this.tokenId
 					+ "&tokenval=" + this.tokenVal;
 
