@@ -53,7 +53,6 @@ namespace GGClonePPC2 {
             this.Text = "GGClone for PocketPC 2007";
 
             System.Reflection.Assembly _assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string[] names = _assembly.GetManifestResourceNames();
             System.IO.Stream imgStream = _assembly.GetManifestResourceStream("GGClonePPC2.icons.dostepny.BMP");
             imageList.Images.Add(new Bitmap(imgStream));
             imgStream = _assembly.GetManifestResourceStream("GGClonePPC2.icons.dostepnydesc.BMP");

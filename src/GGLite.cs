@@ -565,7 +565,6 @@ namespace GGdotNet {
 													object[] tempFormat = new object[msgFormat.Length+2];
 													msgFormat.CopyTo(tempFormat,0);
 													msgFormat = tempFormat;
-													tempFormat = null;
 
 													ggMsgRichtextFormat.position = BitConverter.ToInt16(buffer, position);
 													position += 2; 
@@ -705,7 +704,7 @@ namespace GGdotNet {
 									}
                 
 									if(ggStatus.uin == login) {
-										if((ggStatus.status == 0x0001) || (ggStatus.status == 0x0015)) {
+										if((ggStatus.status == (int) GGUserStatusEnum.usNotAvailable) || (ggStatus.status == (int) GGUserStatusEnum.usNotAvailableDesc)) {
 											this.ChangeConnectionState(GGdotNet.GGLite.GGConnectionStatus.csDisconnected);
 										}
 									}
@@ -774,7 +773,7 @@ namespace GGdotNet {
 									}
 
 									if(ggNewStatus6.uin == login) {
-										if((ggNewStatus6.status == 0x0001) || (ggNewStatus6.status == 0x0015)) {
+										if((ggNewStatus6.status == (int) GGUserStatusEnum.usNotAvailable) || (ggNewStatus6.status == (int) GGUserStatusEnum.usNotAvailableDesc)) {
 											this.ChangeConnectionState(GGdotNet.GGLite.GGConnectionStatus.csDisconnected);
 										}
 									}
@@ -785,9 +784,7 @@ namespace GGdotNet {
 									break;
 								case DEF_GG_PUBDIR50_REPLY:
 									ReadFull(_char, 0, 1);
-									_char[0].ToString();
 									ReadFull(_lint, 0, 4);
-									BitConverter.ToInt32(_lint, 0);
 
 									bufLen = ggHeader.length - 5;
 									if(bufLen > 0) {
@@ -824,10 +821,10 @@ namespace GGdotNet {
 										WinEncoding.GetChars(buffer, 0, bufLen, chars, 0);
 										String userListReply = new String(chars);
 
-										if(ggUserlistReply.type == 4) {
+										if(ggUserlistReply.type == DEF_GG_USERLIST_GET_MORE_REPLY) {
 											userList.Append(userListReply);
 										}
-										else if(ggUserlistReply.type == 6) {
+										else if(ggUserlistReply.type == DEF_GG_USERLIST_GET_REPLY) {
 											userList.Append(userListReply);
 										
 											RecvUserListReplyEventArgs rulr = new RecvUserListReplyEventArgs(userList.ToString().Trim());
@@ -1347,7 +1344,7 @@ namespace GGdotNet {
 					else
 						ggPubDir50.type = 2;
 					ggPubDir50.seq = 0;
-					ms.Write(BitConverter.GetBytes((short)ggPubDir50.type), 0, sizeof(byte));
+					ms.Write(BitConverter.GetBytes(ggPubDir50.type), 0, sizeof(byte));
 					ms.Write(BitConverter.GetBytes(ggPubDir50.seq), 0, sizeof(int));
 
 					byte[] reqBuffer;
@@ -1453,7 +1450,7 @@ namespace GGdotNet {
 
 		private void PerformGGInitHost() {
 			try {
-				HttpWebRequest wr = (HttpWebRequest) WebRequest.Create("http://appmsg.gadu-gadu.pl/appsvc/appmsg4.asp?fmnumber=" + login + "&version=7, 0, 0, 22&fmt=2&lastmsg=1");
+				HttpWebRequest wr = (HttpWebRequest) WebRequest.Create("http://appmsg.gadu-gadu.pl/appsvc/appmsg4.asp?fmnumber=" + login + "&version=" + DEF_GGLITE_VER + "&fmt=2&lastmsg=1");
 				wr.Timeout = 20000;
 				wr.ProtocolVersion = HttpVersion.Version11;
 				HttpWebResponse ws = (HttpWebResponse) wr.GetResponse(); 

@@ -120,7 +120,7 @@ namespace GGClonePPC2
                 int ggnumber;
                 if (values.Length > 12 && int.TryParse(values[6], out ggnumber))
                 {
-                    bool friendly = values[12] == "0" ? true : false;
+                    bool friendly = values[12] == "0";
                     GGNotifyUserStatusEnum gStatus = GGNotifyUserStatusEnum.nusBuddy;
                     if (friendly)
                     {
